@@ -158,7 +158,7 @@ namespace Gallefen
             string tempFile = Path.GetTempFileName();
             HttpClient httpClient = new HttpClient(new HttpClientHandler { Proxy = null, UseProxy = false });
             using (FileStream fileStream = new FileStream(tempFile, FileMode.Create, FileAccess.ReadWrite))
-            using (Stream stream = httpClient.GetStreamAsync(downloadUrl, _ctc.Token).Result)
+            using (Stream stream = httpClient.GetAsync(downloadUrl, HttpCompletionOption.ResponseHeadersRead, _ctc.Token).Result.EnsureSuccessStatusCode().Content.ReadAsStreamAsync().Result)
             {
                 int length = 0;
                 byte[] buffer = new byte[1024];
@@ -187,13 +187,14 @@ namespace Gallefen
             }
             try
             {
-                File.Move(sourceFileName, destFileName, true);
+                File.Copy(sourceFileName, destFileName, true);
             }
             catch
             {
                 Waiting(_ctc.Token, 3000); // 等3秒
-                File.Move(sourceFileName, destFileName, true);
+                File.Copy(sourceFileName, destFileName, true);
             }
+            File.Delete(sourceFileName);
         }
 
         /// <summary>
