@@ -16,12 +16,13 @@ namespace Gallefen
         /// <param name="message"></param>
         public static void Write(string message)
         {
+            DateTime now = DateTime.Now;
             string folder = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "logs");
             lock (_lock)
             {
                 Directory.CreateDirectory(folder);
-                File.AppendAllText(Path.Combine(folder, DateTime.Now.ToString("yyyy-MM-dd") + ".log"),
-                    DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss.fff") + " " + message + Environment.NewLine);
+                File.AppendAllText(Path.Combine(folder, now.ToString("yyyy-MM-dd") + ".log"),
+                    now.ToString("yyyy-MM-dd HH:mm:ss.fff") + " " + message + Environment.NewLine);
             }
         }
     }
