@@ -147,7 +147,7 @@ namespace Gallefen
         }
 
         /// <summary>
-        /// 下载文件，返文下载的文件名，退方法时网络未回复资源将不会释放占用
+        /// 下载文件，返回下载的文件名
         /// </summary>
         /// <param name="downloadUrl">下载文件地址</param>
         /// <returns></returns>
@@ -156,7 +156,7 @@ namespace Gallefen
             _ctc.Token.ThrowIfCancellationRequested();
 
             string tempFile = Path.GetTempFileName();
-            HttpClient httpClient = new HttpClient(new HttpClientHandler { Proxy = null, UseProxy = false });
+            using (HttpClient httpClient = new HttpClient(new HttpClientHandler { Proxy = null, UseProxy = false }))
             using (FileStream fileStream = new FileStream(tempFile, FileMode.Create, FileAccess.ReadWrite))
             using (Stream stream = httpClient.GetAsync(downloadUrl, HttpCompletionOption.ResponseHeadersRead, _ctc.Token).Result.EnsureSuccessStatusCode().Content.ReadAsStreamAsync().Result)
             {
