@@ -12,12 +12,12 @@ namespace Gallefen
         /// <summary>
         /// 线程
         /// </summary>
-        private Thread _ted;
+        private Thread _thread;
 
         /// <summary>
         /// 撤消令牌
         /// </summary>
-        private CancellationTokenSource _ctc;
+        private CancellationTokenSource _tokenSource;
 
         /// <summary>
         /// 主窗口
@@ -25,7 +25,7 @@ namespace Gallefen
         public MainView()
         {
             InitializeComponent();
-            _ctc = new CancellationTokenSource();
+            _tokenSource = new CancellationTokenSource();
             Text = Program._release.Get<string>("app_text") ?? "更新";
         }
 
@@ -51,8 +51,8 @@ namespace Gallefen
         protected override void OnLoad(EventArgs e)
         {
             base.OnLoad(e);
-            _ted = new Thread(Updateing) { IsBackground = true };
-            _ted.Start();
+            _thread = new Thread(Updating) { IsBackground = true };
+            _thread.Start();
         }
 
         /// <summary>
@@ -62,11 +62,11 @@ namespace Gallefen
         protected override void OnFormClosing(FormClosingEventArgs e)
         {
             base.OnFormClosing(e);
-            if (_ted != null)
+            if (_thread != null)
             {
-                if (!_ctc.IsCancellationRequested)
+                if (!_tokenSource.IsCancellationRequested)
                 {
-                    _ctc.Cancel();
+                    _tokenSource.Cancel();
                 }
                 e.Cancel = true;
             }
@@ -76,7 +76,7 @@ namespace Gallefen
         /// 更新
         /// </summary>
         /// <exception cref="Exception"></exception>
-        private void Updateing()
+        private void Updating()
         {
             try
             {
@@ -86,11 +86,11 @@ namespace Gallefen
                     int pid = ProcessUtility.GetParentProcessId();
                     if (pid > 0)
                     {
-                        DateTime start = DateTime.Now.AddSeconds(6);
+                        DateTime end = DateTime.Now.AddSeconds(6);
                         Process parent = Process.GetProcessById(pid);
-                        while (!parent.HasExited && start > DateTime.Now)
+                        while (!parent.HasExited && end > DateTime.Now)
                         {
-                            Waiting(_ctc.Token, 1000); // 等1秒
+                            Waiting(_tokenSource.Token, 1000); // 等1秒
                         }
                         if (!parent.HasExited)
                         {
@@ -110,7 +110,7 @@ namespace Gallefen
                     string downloadUrl = file.Get<string>("download_url");
                     string toFile = file.Get<string>("to_file");
                     SetMessage("下载文件：" + Path.GetFileName(toFile));
-                    file.Set("temp_file", DownloadFil(downloadUrl));
+                    file.Set("temp_file", DownloadFile(downloadUrl));
                 }
                 // 替换exe文件，以免防火墙授权失效
                 foreach (JsonObject file in files)
@@ -141,7 +141,7 @@ namespace Gallefen
             }
             Invoke(new Action(() =>
             {
-                _ted = null;
+                _thread = null;
                 Close();
             }));
         }
@@ -151,14 +151,14 @@ namespace Gallefen
         /// </summary>
         /// <param name="downloadUrl">下载文件地址</param>
         /// <returns></returns>
-        private string DownloadFil(string downloadUrl)
+        private string DownloadFile(string downloadUrl)
         {
-            _ctc.Token.ThrowIfCancellationRequested();
+            _tokenSource.Token.ThrowIfCancellationRequested();
 
             string tempFile = Path.GetTempFileName();
             using (HttpClient httpClient = new HttpClient(new HttpClientHandler { Proxy = null, UseProxy = false }))
             using (FileStream fileStream = new FileStream(tempFile, FileMode.Create, FileAccess.ReadWrite))
-            using (Stream stream = httpClient.GetAsync(downloadUrl, HttpCompletionOption.ResponseHeadersRead, _ctc.Token).Result.EnsureSuccessStatusCode().Content.ReadAsStreamAsync().Result)
+            using (Stream stream = httpClient.GetAsync(downloadUrl, HttpCompletionOption.ResponseHeadersRead, _tokenSource.Token).Result.EnsureSuccessStatusCode().Content.ReadAsStreamAsync().Result)
             {
                 int length = 0;
                 byte[] buffer = new byte[1024];
@@ -191,7 +191,7 @@ namespace Gallefen
             }
             catch
             {
-                Waiting(_ctc.Token, 3000); // 等3秒
+                Waiting(_tokenSource.Token, 3000); // 等3秒
                 File.Copy(sourceFileName, destFileName, true);
             }
             File.Delete(sourceFileName);
